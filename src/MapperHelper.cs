@@ -266,9 +266,10 @@ namespace Common.NETCore.Helpers
 					if (t.IsArray)
 						return t.GetElementType() ?? typeof(object);
 
-					// Types with no IEnumerable<T> interface fall back to object as the element
+					// The type itself is looked at too, since an interface's GetInterfaces() does
+					// not hold it. Types with no IEnumerable<T> fall back to object as the element
 					// type.
-					var ienum = t.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+					var ienum = t.GetInterfaces().Prepend(t).FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
 					return ienum?.GetGenericArguments()[0] ?? typeof(object);
 				});
 			}
@@ -280,7 +281,7 @@ namespace Common.NETCore.Helpers
 			private static (Type Key, Type Val) ResolveDictTypes(Type type)
 			{
 				// A non-generic dictionary such as Hashtable resolves to object keys and values.
-				var genArgs = type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && DictInterfaces.Contains(i.GetGenericTypeDefinition()))?.GetGenericArguments() ?? [typeof(object), typeof(object)];
+				var genArgs = type.GetInterfaces().Prepend(type).FirstOrDefault(i => i.IsGenericType && DictInterfaces.Contains(i.GetGenericTypeDefinition()))?.GetGenericArguments() ?? [typeof(object), typeof(object)];
 
 				return (genArgs[0], genArgs[1]);
 			}

@@ -36,6 +36,12 @@ namespace Common.NETCore.Tests
 		public string? Extra { get; set; } = "extra";
 	}
 
+	public class InterfaceDto
+	{
+		public IEnumerable<Kid>? Kids { get; set; }
+		public IDictionary<string, int>? Scores { get; set; }
+	}
+
 	public class Node
 	{
 		public string? Name { get; set; }
@@ -228,6 +234,18 @@ namespace Common.NETCore.Tests
 			var c = new Node { Name = "c" };
 			c.Next = c;
 			Assert.Equal(["$.Name"], MapperHelper.Diff(a, c).Select(d => d.Path));
+		}
+
+		[Fact]
+		public void Map_to_collection_interfaces_converts_items_and_keys()
+		{
+			Assert.Equal(4, MapperHelper.Map<IEnumerable<Kid>>(new[] { new Kid2 { n = "4" } })!.Single().N);
+			Assert.Equal("a", MapperHelper.Map<IDictionary<int, string>>(new Dictionary<string, string> { ["1"] = "a" })![1]);
+			Assert.Equal(2, MapperHelper.Map<IReadOnlyDictionary<int, int>>(new Dictionary<string, string> { ["1"] = "2" })![1]);
+
+			var dto = MapperHelper.Map<InterfaceDto>(new { Kids = new List<Kid2> { new Kid2 { n = "5" } }, Scores = new Dictionary<string, string> { ["a"] = "6" } })!;
+			Assert.Equal(5, dto.Kids!.Single().N);
+			Assert.Equal(6, dto.Scores!["a"]);
 		}
 	}
 }

@@ -494,7 +494,8 @@ namespace Common.NETCore.Helpers
 
 				var targetType = tgtProp.PropertyType;
 
-				if (IsSimple(targetType))
+				// An object property takes a simple source value as it is.
+				if (IsSimple(targetType) || (targetType == typeof(object) && IsSimple(srcVal.GetType())))
 				{
 					if (tgtProp.CanWrite)
 						tgtProp.Setter(target, ConvertValue(srcVal, targetType));
@@ -514,9 +515,10 @@ namespace Common.NETCore.Helpers
 				{
 					if (tgtProp.CanWrite)
 					{
-						// A Nullable<T> property is built from its underlying T. The new object is
+						// A Nullable<T> property is built from its underlying T, and an object
+						// property from a deep copy of the source value. The new object is
 						// assigned only after it has been filled.
-						tgtVal = CtorCache.Create(Nullable.GetUnderlyingType(targetType) ?? targetType);
+						tgtVal = targetType == typeof(object) ? CloneInternal(srcVal, ctx) : CtorCache.Create(Nullable.GetUnderlyingType(targetType) ?? targetType);
 						Merge(tgtVal, srcVal, mode, ctx);
 						tgtProp.Setter(target, tgtVal);
 					}

@@ -42,6 +42,11 @@ namespace Common.NETCore.Tests
 		public IDictionary<string, int>? Scores { get; set; }
 	}
 
+	public class Box
+	{
+		public object? Payload { get; set; }
+	}
+
 	public class Node
 	{
 		public string? Name { get; set; }
@@ -246,6 +251,20 @@ namespace Common.NETCore.Tests
 			var dto = MapperHelper.Map<InterfaceDto>(new { Kids = new List<Kid2> { new Kid2 { n = "5" } }, Scores = new Dictionary<string, string> { ["a"] = "6" } })!;
 			Assert.Equal(5, dto.Kids!.Single().N);
 			Assert.Equal(6, dto.Scores!["a"]);
+		}
+
+		[Fact]
+		public void Object_property_takes_a_simple_value_or_a_deep_copy()
+		{
+			Assert.Equal(5, MapperHelper.Clone(new Box { Payload = 5 })!.Payload);
+			var kid = new Kid { N = 8 };
+			var mapped = Assert.IsType<Kid>(MapperHelper.Map<Box>(new Box { Payload = kid })!.Payload);
+			Assert.NotSame(kid, mapped);
+			Assert.Equal(8, mapped.N);
+
+			var target = new Box { Payload = 3 };
+			MapperHelper.Assign(target, new Box { Payload = 5 });
+			Assert.Equal(5, target.Payload);
 		}
 	}
 }

@@ -163,7 +163,9 @@ namespace Common.NETCore.Helpers
 
 				var objParam = Expression.Parameter(typeof(object), "obj");
 				var valParam = Expression.Parameter(typeof(object), "val");
-				var convert = Expression.Convert(objParam, type);
+				// A value type is unboxed in place, so the property is set inside the box rather
+				// than on a copy.
+				var convert = type.IsValueType ? Expression.Unbox(objParam, type) : Expression.Convert(objParam, type);
 				var propAccess = Expression.Property(convert, prop);
 				var convVal = Expression.Convert(valParam, prop.PropertyType);
 				var assign = Expression.Assign(propAccess, convVal);
@@ -526,6 +528,9 @@ namespace Common.NETCore.Helpers
 				else
 				{
 					Merge(tgtVal, srcVal, mode, ctx);
+					// A struct value was merged into a boxed copy, so it is written back.
+					if (targetType.IsValueType && tgtProp.CanWrite)
+						tgtProp.Setter(target, tgtVal);
 				}
 			}
 

@@ -47,6 +47,22 @@ namespace Common.NETCore.Tests
 		public object? Payload { get; set; }
 	}
 
+	public struct Pt
+	{
+		public int X { get; set; }
+		public int Y { get; set; }
+	}
+
+	public class HasPoint
+	{
+		public Pt P { get; set; }
+	}
+
+	public class HasNPoint
+	{
+		public Pt? P { get; set; }
+	}
+
 	public class Node
 	{
 		public string? Name { get; set; }
@@ -265,6 +281,19 @@ namespace Common.NETCore.Tests
 			var target = new Box { Payload = 3 };
 			MapperHelper.Assign(target, new Box { Payload = 5 });
 			Assert.Equal(5, target.Payload);
+		}
+
+		[Fact]
+		public void Struct_values_are_written()
+		{
+			var pt = MapperHelper.Map<Pt>(new { X = 1, Y = 2 });
+			Assert.Equal((1, 2), (pt.X, pt.Y));
+
+			var src = new HasPoint { P = new Pt { X = 3, Y = 4 } };
+			var copy = MapperHelper.Assign<HasPoint, HasPoint>(src);
+			Assert.Equal((3, 4), (copy.P.X, copy.P.Y));
+			var nullable = MapperHelper.Assign<HasNPoint, HasPoint>(src);
+			Assert.Equal((3, 4), (nullable.P!.Value.X, nullable.P.Value.Y));
 		}
 	}
 }

@@ -60,6 +60,8 @@ namespace Common.NETCore.Helpers
 		{
 			public readonly List<DiffEntry>? Diffs;
 			public readonly HashSet<RefPair> Visited = new HashSet<RefPair>(128);
+			// Sources whose merge is still running, with the target each one is merged into.
+			public readonly Dictionary<object, object> Merging = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
 
 			public MapContext(List<DiffEntry>? diffs = null)
 			{
@@ -321,9 +323,9 @@ namespace Common.NETCore.Helpers
 				if (ctor == null)
 				{
 					// Value types without a reflected parameterless constructor are still created
-					// through Activator.
+					// through Activator; a Nullable<T> is created as its underlying T.
 					if (type.IsValueType)
-						return () => Activator.CreateInstance(type)!;
+						return () => Activator.CreateInstance(Nullable.GetUnderlyingType(type) ?? type)!;
 					throw new InvalidOperationException($"Type '{type.Name}' requires a parameterless constructor.");
 				}
 
@@ -440,7 +442,9 @@ namespace Common.NETCore.Helpers
 			if (source is IEnumerable ienum && IsListTargetType(targetType))
 				return MapCollectionToType(ienum, targetType, ctx);
 
-			var target = CtorCache.Create(targetType);
+			// A source that already is a targetType, such as a derived item in a list of its base
+			// type, is built as its own type so that its members are kept.
+			var target = CreateTarget(source, targetType.IsInstanceOfType(source) ? source.GetType() : targetType, ctx);
 			Merge(target, source, MergeMode.Assign, ctx);
 			return target;
 		}
@@ -475,6 +479,8 @@ namespace Common.NETCore.Helpers
 			if (TryMergeCollections(target, source, mode, ctx))
 				return;
 
+			ctx.Merging[source] = target;
+
 			var tProps = AccessorCache.GetMap(target.GetType());
 			var sProps = AccessorCache.GetMap(source.GetType());
 
@@ -496,8 +502,8 @@ namespace Common.NETCore.Helpers
 
 				var targetType = tgtProp.PropertyType;
 
-				// An object property takes a simple source value as it is.
-				if (IsSimple(targetType) || (targetType == typeof(object) && IsSimple(srcVal.GetType())))
+				// An object or interface property takes a simple source value as it is.
+				if (IsSimple(targetType) || (targetType.IsInstanceOfType(srcVal) && IsSimple(srcVal.GetType())))
 				{
 					if (tgtProp.CanWrite)
 						tgtProp.Setter(target, ConvertValue(srcVal, targetType));
@@ -517,10 +523,11 @@ namespace Common.NETCore.Helpers
 				{
 					if (tgtProp.CanWrite)
 					{
-						// A Nullable<T> property is built from its underlying T, and an object
-						// property from a deep copy of the source value. The new object is
-						// assigned only after it has been filled.
-						tgtVal = targetType == typeof(object) ? CloneInternal(srcVal, ctx) : CtorCache.Create(Nullable.GetUnderlyingType(targetType) ?? targetType);
+						// A Nullable<T> property is built from its underlying T, an object property
+						// from a deep copy of the source value, and an interface or base class
+						// property as the source value's own type. The new object is assigned only
+						// after it has been filled.
+						tgtVal = targetType == typeof(object) ? CloneInternal(srcVal, ctx) : CreateTarget(srcVal, targetType.IsInstanceOfType(srcVal) ? srcVal.GetType() : Nullable.GetUnderlyingType(targetType) ?? targetType, ctx);
 						Merge(tgtVal, srcVal, mode, ctx);
 						tgtProp.Setter(target, tgtVal);
 					}
@@ -548,6 +555,8 @@ namespace Common.NETCore.Helpers
 					}
 				}
 			}
+
+			ctx.Merging.Remove(source);
 		}
 
 		private static object CloneInternal(object source, MapContext ctx)
@@ -570,7 +579,7 @@ namespace Common.NETCore.Helpers
 			}
 			else
 			{
-				clone = CtorCache.Create(type);
+				clone = CreateTarget(source, type, ctx);
 			}
 
 			Merge(clone, source, MergeMode.Assign, ctx);
@@ -677,22 +686,22 @@ namespace Common.NETCore.Helpers
 				return Enum.ToObject(actualType, value);
 			}
 
-			// Unparseable text gives Guid.Empty rather than an exception. The date and time parses
-			// below use the invariant culture and do throw.
+			// Unparseable text gives Guid.Empty rather than an exception. A DateTime is converted
+			// directly; the date and time parses below use the invariant culture and do throw.
 			if (actualType == typeof(Guid))
 				return Guid.TryParse(value.ToString(), out var g) ? g : Guid.Empty;
 
 			if (actualType == typeof(DateTimeOffset))
-				return value is DateTimeOffset ? (DateTimeOffset)value : DateTimeOffset.Parse(value.ToString()!, CultureInfo.InvariantCulture);
+				return value is DateTimeOffset ? (DateTimeOffset)value : value is DateTime dt ? new DateTimeOffset(dt) : DateTimeOffset.Parse(value.ToString()!, CultureInfo.InvariantCulture);
 
 			if (actualType == typeof(TimeSpan))
 				return value is TimeSpan ? (TimeSpan)value : TimeSpan.Parse(value.ToString()!, CultureInfo.InvariantCulture);
 
 			if (actualType == typeof(DateOnly))
-				return value is DateOnly ? (DateOnly)value : DateOnly.Parse(value.ToString()!, CultureInfo.InvariantCulture);
+				return value is DateOnly ? (DateOnly)value : value is DateTime dt ? DateOnly.FromDateTime(dt) : DateOnly.Parse(value.ToString()!, CultureInfo.InvariantCulture);
 
 			if (actualType == typeof(TimeOnly))
-				return value is TimeOnly ? (TimeOnly)value : TimeOnly.Parse(value.ToString()!, CultureInfo.InvariantCulture);
+				return value is TimeOnly ? (TimeOnly)value : value is DateTime dt ? TimeOnly.FromDateTime(dt) : TimeOnly.Parse(value.ToString()!, CultureInfo.InvariantCulture);
 
 			if (actualType == typeof(Uri))
 				return value is Uri uri ? uri : new Uri(value.ToString()!);
@@ -795,6 +804,22 @@ namespace Common.NETCore.Helpers
 				var valType = CollectionTypeCache.GetDictionaryValueType(target.GetType());
 				MergeDictionary(tDict, sDict, mode, ctx, valType);
 				return true;
+			}
+
+			// A set has no index, so it takes a mapped copy of each source item, after Sync has
+			// cleared it.
+			if (target is IEnumerable && source is IEnumerable srcItems)
+			{
+				var elemType = CollectionTypeCache.GetListElementType(target.GetType());
+				var collType = typeof(ICollection<>).MakeGenericType(elemType);
+				if (typeof(ISet<>).MakeGenericType(elemType).IsInstanceOfType(target))
+				{
+					if (mode == MergeMode.Sync)
+						collType.GetMethod("Clear")!.Invoke(target, null);
+					foreach (var item in srcItems)
+						collType.GetMethod("Add")!.Invoke(target, [MapToType(item, elemType, ctx)]);
+					return true;
+				}
 			}
 
 			return false;
@@ -975,6 +1000,9 @@ namespace Common.NETCore.Helpers
 			var simple = IsSimple(valType);
 			var isObject = valType == typeof(object);
 			var defVal = GetDefaultValue(valType);
+			// Keys are converted to the target's key type, and back to the source's to look them up.
+			var keyType = CollectionTypeCache.GetDictionaryKeyType(target.GetType());
+			var srcKeyType = CollectionTypeCache.GetDictionaryKeyType(source.GetType());
 
 			if (mode == MergeMode.Sync)
 			{
@@ -984,7 +1012,8 @@ namespace Common.NETCore.Helpers
 				foreach (DictionaryEntry entry in target)
 				{
 					var key = entry.Key;
-					if (!source.Contains(key))
+					var srcKey = ConvertValue(key, srcKeyType);
+					if (srcKey == null || !source.Contains(srcKey))
 						keysToRemove.Add(key);
 				}
 
@@ -994,7 +1023,7 @@ namespace Common.NETCore.Helpers
 
 			foreach (DictionaryEntry entry in source)
 			{
-				var key = entry.Key;
+				var key = ConvertValue(entry.Key, keyType)!;
 				var value = entry.Value;
 
 				if (value == null)
@@ -1023,6 +1052,15 @@ namespace Common.NETCore.Helpers
 		#endregion Collections merge
 
 		#region Internal helpers
+
+		/// <summary>
+		/// A source whose merge is still running higher up gets the target it is merged into, so a
+		/// back reference, such as a child's parent, closes the cycle instead of recursing.
+		/// </summary>
+		private static object CreateTarget(object source, Type type, MapContext ctx)
+		{
+			return ctx.Merging.TryGetValue(source, out var target) && type.IsInstanceOfType(target) ? target : CtorCache.Create(type);
+		}
 
 		private static Array CreateArrayFromList(IList source, Type elemType, MapContext ctx)
 		{

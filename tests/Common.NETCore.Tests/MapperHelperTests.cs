@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using Common.NETCore.Helpers;
@@ -69,6 +70,29 @@ namespace Common.NETCore.Tests
 		public Node? Next { get; set; }
 	}
 
+	public class Node2
+	{
+		public string? name { get; set; }
+		public Node2? next { get; set; }
+	}
+
+	public class Shape
+	{
+		public int Sides { get; set; }
+	}
+
+	public class Circle : Shape
+	{
+		public int R { get; set; }
+	}
+
+	public class Drawing
+	{
+		public Shape? Main { get; set; }
+		public IComparable? Tag { get; set; }
+		public List<Shape>? Shapes { get; set; }
+	}
+
 	public enum Color
 	{
 		Red,
@@ -125,6 +149,17 @@ namespace Common.NETCore.Tests
 			Assert.Equal(["a"], dto.scores.Keys);
 			Assert.Equal(1, dto.scores["a"]);
 
+			var kid = new Kid();
+			var byId = new Dictionary<int, Kid> { [1] = kid, [2] = new Kid() };
+			MapperHelper.Sync(byId, new Dictionary<string, Kid2> { ["1"] = new Kid2 { n = "1" } });
+			Assert.Equal([1], byId.Keys);
+			Assert.Same(kid, byId[1]);
+			Assert.Equal(1, kid.N);
+
+			var set = new HashSet<int> { 5 };
+			MapperHelper.Sync(set, new[] { "1" });
+			Assert.Equal([1], set);
+
 			var made = MapperHelper.Sync<PersonDto, Person>(src);
 			Assert.Equal(5, made.id);
 			Assert.Null(made.name);
@@ -179,6 +214,7 @@ namespace Common.NETCore.Tests
 			Assert.Equal(7, copy.Child!.N);
 			Assert.Equal([1, 2], copy.Kids.Select(k => k.N));
 			Assert.Empty(MapperHelper.Diff(src, copy));
+			Assert.Equal([1, 2], MapperHelper.Clone(new HashSet<int> { 1, 2 })!);
 		}
 
 		[Fact]
@@ -218,6 +254,20 @@ namespace Common.NETCore.Tests
 			Assert.Equal(0, MapperHelper.Map<int>("abc"));
 			Assert.Null(MapperHelper.Map<int?>("abc"));
 			Assert.Equal(Guid.Empty, MapperHelper.Map<Guid>("not a guid"));
+
+			var culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var when = new DateTime(2026, 12, 13, 10, 30, 15, 250, DateTimeKind.Utc);
+				Assert.Equal(new DateTimeOffset(when), MapperHelper.Map<DateTimeOffset>(when));
+				Assert.Equal(new DateOnly(2026, 12, 13), MapperHelper.Map<DateOnly>(when));
+				Assert.Equal(new TimeOnly(10, 30, 15, 250), MapperHelper.Map<TimeOnly>(when));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]
@@ -255,6 +305,15 @@ namespace Common.NETCore.Tests
 			var c = new Node { Name = "c" };
 			c.Next = c;
 			Assert.Equal(["$.Name"], MapperHelper.Diff(a, c).Select(d => d.Path));
+
+			var parent = new Node { Name = "p" };
+			parent.Next = new Node { Name = "k", Next = parent };
+			var copy = MapperHelper.Clone(parent)!;
+			Assert.NotSame(parent, copy);
+			Assert.Same(copy, copy.Next!.Next);
+			var mapped = MapperHelper.Map<Node2>(parent)!;
+			Assert.Equal("k", mapped.next!.name);
+			Assert.Same(mapped, mapped.next.next);
 		}
 
 		[Fact]
@@ -281,6 +340,11 @@ namespace Common.NETCore.Tests
 			var target = new Box { Payload = 3 };
 			MapperHelper.Assign(target, new Box { Payload = 5 });
 			Assert.Equal(5, target.Payload);
+
+			var drawing = MapperHelper.Clone(new Drawing { Main = new Circle { R = 2 }, Tag = "t", Shapes = [new Circle { R = 3 }] })!;
+			Assert.Equal(2, Assert.IsType<Circle>(drawing.Main).R);
+			Assert.Equal("t", drawing.Tag);
+			Assert.Equal(3, Assert.IsType<Circle>(drawing.Shapes!.Single()).R);
 		}
 
 		[Fact]
@@ -288,6 +352,7 @@ namespace Common.NETCore.Tests
 		{
 			var pt = MapperHelper.Map<Pt>(new { X = 1, Y = 2 });
 			Assert.Equal((1, 2), (pt.X, pt.Y));
+			Assert.Equal(2, MapperHelper.Map<Pt?>(new { X = 1, Y = 2 })!.Value.Y);
 
 			var src = new HasPoint { P = new Pt { X = 3, Y = 4 } };
 			var copy = MapperHelper.Assign<HasPoint, HasPoint>(src);

@@ -442,9 +442,7 @@ namespace Common.NETCore.Helpers
 			if (source is IEnumerable ienum && IsListTargetType(targetType))
 				return MapCollectionToType(ienum, targetType, ctx);
 
-			// A source that already is a targetType, such as a derived item in a list of its base
-			// type, is built as its own type so that its members are kept.
-			var target = CreateTarget(source, targetType.IsInstanceOfType(source) ? source.GetType() : targetType, ctx);
+			var target = CreateTarget(source, targetType, ctx);
 			Merge(target, source, MergeMode.Assign, ctx);
 			return target;
 		}
@@ -527,7 +525,7 @@ namespace Common.NETCore.Helpers
 						// from a deep copy of the source value, and an interface or base class
 						// property as the source value's own type. The new object is assigned only
 						// after it has been filled.
-						tgtVal = targetType == typeof(object) ? CloneInternal(srcVal, ctx) : CreateTarget(srcVal, targetType.IsInstanceOfType(srcVal) ? srcVal.GetType() : Nullable.GetUnderlyingType(targetType) ?? targetType, ctx);
+						tgtVal = targetType == typeof(object) ? CloneInternal(srcVal, ctx) : CreateTarget(srcVal, targetType, ctx);
 						Merge(tgtVal, srcVal, mode, ctx);
 						tgtProp.Setter(target, tgtVal);
 					}
@@ -811,13 +809,14 @@ namespace Common.NETCore.Helpers
 			if (target is IEnumerable && source is IEnumerable srcItems)
 			{
 				var elemType = CollectionTypeCache.GetListElementType(target.GetType());
-				var collType = typeof(ICollection<>).MakeGenericType(elemType);
 				if (typeof(ISet<>).MakeGenericType(elemType).IsInstanceOfType(target))
 				{
+					var collType = typeof(ICollection<>).MakeGenericType(elemType);
 					if (mode == MergeMode.Sync)
 						collType.GetMethod("Clear")!.Invoke(target, null);
+					var add = collType.GetMethod("Add")!;
 					foreach (var item in srcItems)
-						collType.GetMethod("Add")!.Invoke(target, [MapToType(item, elemType, ctx)]);
+						add.Invoke(target, [MapToType(item, elemType, ctx)]);
 					return true;
 				}
 			}
@@ -1002,10 +1001,10 @@ namespace Common.NETCore.Helpers
 			var defVal = GetDefaultValue(valType);
 			// Keys are converted to the target's key type, and back to the source's to look them up.
 			var keyType = CollectionTypeCache.GetDictionaryKeyType(target.GetType());
-			var srcKeyType = CollectionTypeCache.GetDictionaryKeyType(source.GetType());
 
 			if (mode == MergeMode.Sync)
 			{
+				var srcKeyType = CollectionTypeCache.GetDictionaryKeyType(source.GetType());
 				// Keys are collected first and removed afterwards, because removing entries while
 				// enumerating the target would invalidate the enumerator.
 				var keysToRemove = new List<object>();
@@ -1055,11 +1054,15 @@ namespace Common.NETCore.Helpers
 
 		/// <summary>
 		/// A source whose merge is still running higher up gets the target it is merged into, so a
-		/// back reference, such as a child's parent, closes the cycle instead of recursing.
+		/// back reference, such as a child's parent, closes the cycle instead of recursing. A source
+		/// that already is the type, such as a derived item in a list of its base type, is built as
+		/// its own type so that its members are kept.
 		/// </summary>
 		private static object CreateTarget(object source, Type type, MapContext ctx)
 		{
-			return ctx.Merging.TryGetValue(source, out var target) && type.IsInstanceOfType(target) ? target : CtorCache.Create(type);
+			if (ctx.Merging.TryGetValue(source, out var target) && type.IsInstanceOfType(target))
+				return target;
+			return CtorCache.Create(type.IsInstanceOfType(source) ? source.GetType() : type);
 		}
 
 		private static Array CreateArrayFromList(IList source, Type elemType, MapContext ctx)

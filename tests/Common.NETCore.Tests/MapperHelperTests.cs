@@ -13,7 +13,7 @@ namespace Common.NETCore.Tests
 		public int N { get; set; }
 	}
 
-	public class Kid2
+	public class KidDto
 	{
 		public string? n { get; set; }
 	}
@@ -59,7 +59,7 @@ namespace Common.NETCore.Tests
 		public Pt P { get; set; }
 	}
 
-	public class HasNPoint
+	public class HasNullablePoint
 	{
 		public Pt? P { get; set; }
 	}
@@ -70,10 +70,10 @@ namespace Common.NETCore.Tests
 		public Node? Next { get; set; }
 	}
 
-	public class Node2
+	public class NodeDto
 	{
 		public string? name { get; set; }
-		public Node2? next { get; set; }
+		public NodeDto? next { get; set; }
 	}
 
 	public class Shape
@@ -151,7 +151,7 @@ namespace Common.NETCore.Tests
 
 			var kid = new Kid();
 			var byId = new Dictionary<int, Kid> { [1] = kid, [2] = new Kid() };
-			MapperHelper.Sync(byId, new Dictionary<string, Kid2> { ["1"] = new Kid2 { n = "1" } });
+			MapperHelper.Sync(byId, new Dictionary<string, KidDto> { ["1"] = new KidDto { n = "1" } });
 			Assert.Equal([1], byId.Keys);
 			Assert.Same(kid, byId[1]);
 			Assert.Equal(1, kid.N);
@@ -170,17 +170,17 @@ namespace Common.NETCore.Tests
 		public void Map_converts_values_objects_and_collections()
 		{
 			Assert.Equal(12, MapperHelper.Map<int>("12"));
-			Assert.Equal(4, MapperHelper.Map<Kid>(new Kid2 { n = "4" })!.N);
-			Assert.Equal([3, 4], MapperHelper.Map<List<Kid>>(new[] { new Kid2 { n = "3" }, new Kid2 { n = "4" } })!.Select(k => k.N));
+			Assert.Equal(4, MapperHelper.Map<Kid>(new KidDto { n = "4" })!.N);
+			Assert.Equal([3, 4], MapperHelper.Map<List<Kid>>(new[] { new KidDto { n = "3" }, new KidDto { n = "4" } })!.Select(k => k.N));
 			Assert.Equal([1, 2], MapperHelper.Map<int[]>(new List<string> { "1", "2" })!);
-			var dict = MapperHelper.Map<Dictionary<int, Kid>>(new Dictionary<string, Kid2> { ["1"] = new Kid2 { n = "8" } })!;
+			var dict = MapperHelper.Map<Dictionary<int, Kid>>(new Dictionary<string, KidDto> { ["1"] = new KidDto { n = "8" } })!;
 			Assert.Equal(8, dict[1].N);
 		}
 
 		[Fact]
 		public void MapList_keeps_indices()
 		{
-			var list = MapperHelper.MapList<Kid>(new object?[] { new Kid2 { n = "1" }, null, new Kid { N = 3 } });
+			var list = MapperHelper.MapList<Kid>(new object?[] { new KidDto { n = "1" }, null, new Kid { N = 3 } });
 			Assert.Equal(3, list.Count);
 			Assert.Equal(1, list[0]!.N);
 			Assert.Null(list[1]);
@@ -311,7 +311,7 @@ namespace Common.NETCore.Tests
 			var copy = MapperHelper.Clone(parent)!;
 			Assert.NotSame(parent, copy);
 			Assert.Same(copy, copy.Next!.Next);
-			var mapped = MapperHelper.Map<Node2>(parent)!;
+			var mapped = MapperHelper.Map<NodeDto>(parent)!;
 			Assert.Equal("k", mapped.next!.name);
 			Assert.Same(mapped, mapped.next.next);
 		}
@@ -319,11 +319,11 @@ namespace Common.NETCore.Tests
 		[Fact]
 		public void Map_to_collection_interfaces_converts_items_and_keys()
 		{
-			Assert.Equal(4, MapperHelper.Map<IEnumerable<Kid>>(new[] { new Kid2 { n = "4" } })!.Single().N);
+			Assert.Equal(4, MapperHelper.Map<IEnumerable<Kid>>(new[] { new KidDto { n = "4" } })!.Single().N);
 			Assert.Equal("a", MapperHelper.Map<IDictionary<int, string>>(new Dictionary<string, string> { ["1"] = "a" })![1]);
 			Assert.Equal(2, MapperHelper.Map<IReadOnlyDictionary<int, int>>(new Dictionary<string, string> { ["1"] = "2" })![1]);
 
-			var dto = MapperHelper.Map<InterfaceDto>(new { Kids = new List<Kid2> { new Kid2 { n = "5" } }, Scores = new Dictionary<string, string> { ["a"] = "6" } })!;
+			var dto = MapperHelper.Map<InterfaceDto>(new { Kids = new List<KidDto> { new KidDto { n = "5" } }, Scores = new Dictionary<string, string> { ["a"] = "6" } })!;
 			Assert.Equal(5, dto.Kids!.Single().N);
 			Assert.Equal(6, dto.Scores!["a"]);
 		}
@@ -357,7 +357,7 @@ namespace Common.NETCore.Tests
 			var src = new HasPoint { P = new Pt { X = 3, Y = 4 } };
 			var copy = MapperHelper.Assign<HasPoint, HasPoint>(src);
 			Assert.Equal((3, 4), (copy.P.X, copy.P.Y));
-			var nullable = MapperHelper.Assign<HasNPoint, HasPoint>(src);
+			var nullable = MapperHelper.Assign<HasNullablePoint, HasPoint>(src);
 			Assert.Equal((3, 4), (nullable.P!.Value.X, nullable.P.Value.Y));
 		}
 	}
